@@ -86,11 +86,11 @@ internal class ToolWindow : Form
     }
   }
 
-  private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs a)
+  private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
   {
     try {
       string result = await web.CoreWebView2.ExecuteScriptAsync("document.title + ' | content=' + document.getElementById('content').children.length");
-      if (!a.IsSuccess || !result.Contains("content=1")) { File.WriteAllText(report, "FAIL " + result); Environment.Exit(2); }
+      if (!e.IsSuccess || !result.Contains("content=1")) { File.WriteAllText(report, "FAIL " + result); Environment.Exit(2); }
       await web.CoreWebView2.ExecuteScriptAsync("document.getElementById('backup').click()");
     } catch (Exception exception) { File.WriteAllText(report, "FAIL " + exception.Message); Environment.Exit(3); }
   }
